@@ -410,16 +410,7 @@ namespace lanberia
         {
             using var pst = OpenPstSafely(pstPath, isCorrupt);
 
-            // Always use GetFolderById first as it is reliable
-            var folder = pst.GetFolderById(folderEntryId);
-
-            // Fallback: search by display name or entry ID if the lookup failed
-            if (folder == null && !string.IsNullOrWhiteSpace(folderEntryId))
-            {
-                folder = pst.RootFolder.EnumerateFolders(true).FirstOrDefault(f =>
-                    string.Equals(f.DisplayName, folderEntryId, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(f.EntryId, folderEntryId, StringComparison.OrdinalIgnoreCase));
-            }
+            var folder = FindFolder(pst, folderEntryId);
 
             if (folder == null) return new { success = true, count = 0 };
 
@@ -432,76 +423,138 @@ namespace lanberia
             int emittedCount = 0;
             foreach (var m in iterator)
             {
-                // Check deleted flags
-                bool isDeleted = false;
-                if (m.Properties.ContainsKey(0x0E1B000Bu)) isDeleted = m.Properties[0x0E1B000Bu].GetBoolean();
-                if (!isDeleted && m.Properties.ContainsKey(0xE070003u))
-                {
-                    long flags = m.Properties[0xE070003u].GetLong();
-                    isDeleted = (flags & 16L) != 0;
-                }
-
-                // First available of delivery, client submit, creation and last modification time
-                DateTime actualDelivery = DateTime.MinValue;
-                uint[] dateTags = { 0x0E060040u, 0x00390040u, 0x30070040u, 0x30080040u };
-                foreach (var dt in dateTags)
-                {
-                    if (m.Properties.ContainsKey(dt))
-                    {
-                        var val = m.Properties[dt].GetDateTime();
-                        actualDelivery = val ?? DateTime.MinValue;
-                        if (actualDelivery != DateTime.MinValue) break;
-                    }
-                }
-
-                // Prefer the subject and sender name properties when present
-                string subjectVal = m.Subject;
-                string senderVal = m.SenderRepresentativeName;
-                try
-                {
-                    if (m.Properties.ContainsKey(0x0037001Fu)) // PR_SUBJECT
-                    {
-                        subjectVal = m.Properties[0x0037001Fu].GetString();
-                    }
-                    else if (m.Properties.ContainsKey(0x0037001Eu)) // PR_SUBJECT
-                    {
-                        subjectVal = m.Properties[0x0037001Eu].GetString();
-                    }
-
-                    if (m.Properties.ContainsKey(0x0C1A001Fu)) // PR_SENDER_NAME
-                    {
-                        senderVal = m.Properties[0x0C1A001Fu].GetString();
-                    }
-                    else if (m.Properties.ContainsKey(0x0C1A001Eu)) // PR_SENDER_NAME
-                    {
-                        senderVal = m.Properties[0x0C1A001Eu].GetString();
-                    }
-                }
-                catch { }
-
-                // Clean leading binary control noise characters if any slipped through
-                if (!string.IsNullOrEmpty(subjectVal))
-                {
-                    subjectVal = subjectVal.TrimStart('\x01', '\x02', '\x03', '\x04', ' ');
-                }
-
-                var metadata = new
-                {
-                    type = "message",
-                    message = new
-                    {
-                        subject = subjectVal,
-                        sender = senderVal,
-                        id = m.EntryIdString,
-                        isDeleted = isDeleted,
-                        deliveryTime = actualDelivery,
-                        messageClass = m.MessageClass
-                    }
-                };
-
-                // Stream progress NDJSON line incrementally to stdout pipe
-                Console.WriteLine("PROGRESS_JSON:" + JsonSerializer.Serialize(metadata));
+                EmitMessageLine(m);
                 emittedCount++;
+            }
+
+            return new { success = true, count = emittedCount };
+        }
+
+        /// <summary>
+        /// Finds a folder by entry id, else by display name or entry id anywhere in the tree; null when none matches.
+        /// </summary>
+        static DataFolder FindFolder(OutlookDataFile pst, string folderEntryId)
+        {
+            // Always use GetFolderById first as it is reliable
+            var folder = pst.GetFolderById(folderEntryId);
+
+            // Fallback: search by display name or entry ID if the lookup failed
+            if (folder == null && !string.IsNullOrWhiteSpace(folderEntryId))
+            {
+                folder = pst.RootFolder.EnumerateFolders(true).FirstOrDefault(f =>
+                    string.Equals(f.DisplayName, folderEntryId, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(f.EntryId, folderEntryId, StringComparison.OrdinalIgnoreCase));
+            }
+
+            return folder;
+        }
+
+        /// <summary>
+        /// Writes one listed message as the PROGRESS_JSON "message" line that the front end renders.
+        /// </summary>
+        static void EmitMessageLine(OutlookMessage m)
+        {
+            // Check deleted flags
+            bool isDeleted = false;
+            if (m.Properties.ContainsKey(0x0E1B000Bu)) isDeleted = m.Properties[0x0E1B000Bu].GetBoolean();
+            if (!isDeleted && m.Properties.ContainsKey(0xE070003u))
+            {
+                long flags = m.Properties[0xE070003u].GetLong();
+                isDeleted = (flags & 16L) != 0;
+            }
+
+            // First available of delivery, client submit, creation and last modification time
+            DateTime actualDelivery = DateTime.MinValue;
+            uint[] dateTags = { 0x0E060040u, 0x00390040u, 0x30070040u, 0x30080040u };
+            foreach (var dt in dateTags)
+            {
+                if (m.Properties.ContainsKey(dt))
+                {
+                    var val = m.Properties[dt].GetDateTime();
+                    actualDelivery = val ?? DateTime.MinValue;
+                    if (actualDelivery != DateTime.MinValue) break;
+                }
+            }
+
+            // Prefer the subject and sender name properties when present
+            string subjectVal = m.Subject;
+            string senderVal = m.SenderRepresentativeName;
+            try
+            {
+                if (m.Properties.ContainsKey(0x0037001Fu)) // PR_SUBJECT
+                {
+                    subjectVal = m.Properties[0x0037001Fu].GetString();
+                }
+                else if (m.Properties.ContainsKey(0x0037001Eu)) // PR_SUBJECT
+                {
+                    subjectVal = m.Properties[0x0037001Eu].GetString();
+                }
+
+                if (m.Properties.ContainsKey(0x0C1A001Fu)) // PR_SENDER_NAME
+                {
+                    senderVal = m.Properties[0x0C1A001Fu].GetString();
+                }
+                else if (m.Properties.ContainsKey(0x0C1A001Eu)) // PR_SENDER_NAME
+                {
+                    senderVal = m.Properties[0x0C1A001Eu].GetString();
+                }
+            }
+            catch { }
+
+            // Clean leading binary control noise characters if any slipped through
+            if (!string.IsNullOrEmpty(subjectVal))
+            {
+                subjectVal = subjectVal.TrimStart('\x01', '\x02', '\x03', '\x04', ' ');
+            }
+
+            var metadata = new
+            {
+                type = "message",
+                message = new
+                {
+                    subject = subjectVal,
+                    sender = senderVal,
+                    id = m.EntryIdString,
+                    isDeleted = isDeleted,
+                    deliveryTime = actualDelivery,
+                    messageClass = m.MessageClass
+                }
+            };
+
+            // Stream progress NDJSON line incrementally to stdout pipe
+            Console.WriteLine("PROGRESS_JSON:" + JsonSerializer.Serialize(metadata));
+        }
+
+        /// <summary>
+        /// SEARCH: Streams each message whose subject, sender, recipients or body holds the query (case-insensitive)
+        /// as the same PROGRESS_JSON "message" line that ListMessages writes. A named folder limits the search to it.
+        /// </summary>
+        static object SearchMessages(string pstPath, string folderName, string query, bool isCorrupt)
+        {
+            if (string.IsNullOrWhiteSpace(query)) return new { error = "Search query is empty" };
+            using var pst = OpenPstSafely(pstPath, isCorrupt);
+
+            IEnumerable<DataFolder> folders = pst.RootFolder.EnumerateFolders(true).Prepend(pst.RootFolder);
+            if (!string.IsNullOrWhiteSpace(folderName))
+            {
+                var folder = FindFolder(pst, folderName);
+                if (folder == null) return new { success = true, count = 0 };
+                folders = new[] { folder };
+            }
+
+            int emittedCount = 0;
+            foreach (var folder in folders)
+            {
+                foreach (var m in folder.GetContents())
+                {
+                    var full = pst.ExtractMessage(m);
+                    string[] fields = { full.Subject, full.SenderName, full.SenderEmailAddress, full.DisplayTo, full.DisplayCc, full.Body };
+                    if (fields.Any(f => f != null && f.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        EmitMessageLine(m);
+                        emittedCount++;
+                    }
+                }
             }
 
             return new { success = true, count = emittedCount };

@@ -7,12 +7,9 @@ using Beryl.Mail.DataFile;
 using Beryl.Mail.Common;
 using Beryl.Mail.MailApi;
 using Beryl.Mail.Mbox;
-using Beryl.Mail.Ics;
-using Beryl.Mail.Exchange;
 using Beryl.Mail;
 using Beryl.Mail.Mime;
 using Beryl.Mail.Calendar;
-using Beryl.Mail.Vcf;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
 

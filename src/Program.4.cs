@@ -568,6 +568,21 @@ internal partial class Program
     }
 
     /// <summary>
+    /// Shows a stored UTC time in the named zone (an IANA or Windows id). "UTC", a blank or an
+    /// unknown id leave it in UTC; no time gives an empty string.
+    /// </summary>
+    private static string ConvertToUserTimezone(DateTime? time, string tz)
+    {
+        if (!time.HasValue) return "";
+        DateTime shown = time.Value.Kind == DateTimeKind.Local ? time.Value.ToUniversalTime() : DateTime.SpecifyKind(time.Value, DateTimeKind.Utc);
+        if (!string.IsNullOrWhiteSpace(tz) && !string.Equals(tz, "UTC", StringComparison.OrdinalIgnoreCase))
+        {
+            try { shown = TimeZoneInfo.ConvertTimeFromUtc(shown, TimeZoneInfo.FindSystemTimeZoneById(tz.Trim())); } catch { }
+        }
+        return shown.ToString("yyyy-MM-dd HH:mm:ss");
+    }
+
+    /// <summary>
     /// Only contact, appointment, task, journal and sticky-note classes are changed. Their details
     /// are put before the original body, and both the text and the HTML body are replaced. Mail and
     /// any other class is left as it is.

@@ -23,10 +23,6 @@ using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
-using Beryl.Mail.Search;
-using Beryl.Mail.VCard;
-using Beryl.Mail.VCalendar.Rrule;
-using Beryl.Mail.VCalendar;
 
 namespace lanberia {
     internal partial class Program {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Beryl.Mail;
-using Beryl.Mail.Templates;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -10,16 +9,10 @@ using AprEngine.Models;
 using Beryl.Mail.Clients;
 using Beryl.Mail.Clients.Imap;
 using Beryl.Mail.Clients.Graph;
-using Beryl.Mail.Clients.Pop3;
 using Beryl.Mail.Clients.ExchangeWebServices;
-using Beryl.Mail.Clients.Smtp;
 using Beryl.Mail.Mime;
 using Beryl.Mail.DataFile;
-using Beryl.Mail.PstFile;
-using Beryl.Mail.Csv;
-using Beryl.Mail.Converter;
 using Beryl.Mail.Mbox;
-using AprEngine.Processor;
 using System.Collections.Concurrent;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -81,6 +74,34 @@ namespace lanberia
         public string splitSize { get; set; }
         public string splitUnit { get; set; }
         public bool exportOnlyAttachments { get; set; }
+    }
+
+    /// <summary>
+    /// Reply of the IMAP, Thunderbird and cloud commands: {"success":…,"message":…}.
+    /// </summary>
+    public class OperationResult<T1, T2>
+    {
+        public T1 success { get; set; }
+        public T2 message { get; set; }
+
+        public OperationResult(T1 success, T2 message)
+        {
+            this.success = success;
+            this.message = message;
+        }
+    }
+
+    /// <summary>
+    /// Error reply of the same commands: {"error":…}.
+    /// </summary>
+    public class ErrorResult<T>
+    {
+        public T error { get; set; }
+
+        public ErrorResult(T error)
+        {
+            this.error = error;
+        }
     }
 
     partial class Program

@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Beryl.Mail.DataFile;
-using Beryl.Mail.DataFile.Item;
 using Beryl.Mail.Common;
 
 namespace lanberia
