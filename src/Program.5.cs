@@ -179,7 +179,7 @@ namespace lanberia {
                     ctx.Fill(Color.White);
                     try
                     {
-                        Font font = SystemFonts.CreateFont("Helvetica", 12);
+                        Font font = SystemFonts.TryGet("Helvetica", out var family) ? family.CreateFont(12) : SystemFonts.Families.First().CreateFont(12);
                         float y = 50;
                         ctx.DrawText("SENDER: " + (msg.SenderEmailAddress ?? "Unknown"), font, Color.Black, new PointF(50, y));
                         y += 25;

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using PdfSharpCore.Fonts;
 
@@ -11,11 +12,13 @@ namespace lanberia
         public byte[] GetFont(string faceName)
         {
             // Any face name other than the bold one falls back to regular Arial.
+            // The user's font folder: C:\Windows\Fonts on Windows, ~/.fonts on Linux.
+            var fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.DoNotVerify);
             var fontPath = faceName.ToLower() switch
             {
-                "arial"        => @"C:\Windows\Fonts\arial.ttf",
-                "arial-bold"   => @"C:\Windows\Fonts\arialbd.ttf",
-                _              => @"C:\Windows\Fonts\arial.ttf"
+                "arial"        => Path.Combine(fonts, "arial.ttf"),
+                "arial-bold"   => Path.Combine(fonts, "arialbd.ttf"),
+                _              => Path.Combine(fonts, "arial.ttf")
             };
             // If the font file is absent, null is returned instead of throwing.
             return File.Exists(fontPath) ? File.ReadAllBytes(fontPath) : null;
