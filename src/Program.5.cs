@@ -11,6 +11,7 @@ using Beryl.Mail.MailApi;
 using Beryl.Mail.Mime;
 using Beryl.Mail.Clients;
 using Beryl.Mail.Clients.Graph;
+using Beryl.Mail.Clients.ExchangeWebServices;
 using System.Runtime.InteropServices;
 
 using System.Collections.Concurrent;
@@ -648,6 +649,157 @@ namespace lanberia {
                     return UploadToImapClient(imapClient, pstPath, destLabel, filters, email, isCorrupt);
                 }
             } catch (Exception ex) { return new ErrorResult<string>(ex.Message); }
+        }
+
+        static object UploadToImapClient(ImapClient client, string pstPath, string destLabel, ExportFilters filters, string email, bool isCorrupt)
+        {
+            try
+            {
+                // The client connects and signs in on its first call, so a refused login fails
+                // here, after counting, when the destination folder is made.
+                int uploaded = UploadPstToMailbox(pstPath, destLabel, filters, isCorrupt, client.CreateFolder, client.AppendMessage);
+                return new OperationResult<bool, string>(true, $"Successfully uploaded {uploaded} messages to {email}.");
+            }
+            catch (Exception ex) { return new ErrorResult<string>("IMAP Upload Error: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// The upload shared by the IMAP, Microsoft 365 and Exchange exports: makeFolder(name,
+        /// parent) finds or makes a folder (parent null for the mailbox's top) and gives its name,
+        /// append(message, folder) stores one message. Everything goes into the destination folder
+        /// (destLabel, "PST_Import" when blank), with preserveFolderStructure into the source
+        /// folders under it. Gives the number of messages stored.
+        /// </summary>
+        static int UploadPstToMailbox(string pstPath, string destLabel, ExportFilters filters, bool isCorrupt, Func<string, string, string> makeFolder, Action<OutlookMessage, string> append)
+        {
+            ReportStatus($"Counting messages in PST...");
+            int total = 0;
+            using (OutlookDataFile countPst = OpenPstSafely(pstPath, isCorrupt))
+            {
+                total = CountMessagesRecursive(countPst.RootFolder, filters.itemLimit);
+            }
+
+            string finalFolderName = string.IsNullOrWhiteSpace(destLabel) ? "PST_Import" : destLabel.Trim();
+            ReportStatus($"Found {total} messages. Uploading to '{finalFolderName}'...");
+            string destFolder = makeFolder(finalFolderName, null);
+
+            int processed = 0;
+            int uploaded = 0;
+            using (OutlookDataFile pst = OpenPstSafely(pstPath, isCorrupt))
+            {
+                UploadFolderRecursive(pst, pst.RootFolder, destFolder, makeFolder, append, total, ref processed, ref uploaded, filters, new HashSet<string>(), new HashSet<string>());
+            }
+            return uploaded;
+        }
+
+        static void UploadFolderRecursive(OutlookDataFile pst, DataFolder folder, string targetFolder, Func<string, string, string> makeFolder, Action<OutlookMessage, string> append, int total, ref int processed, ref int uploaded, ExportFilters filters, HashSet<string> processedFolders, HashSet<string> messageIds)
+        {
+            if (processedFolders.Contains(folder.EntryIdString)) return;
+            processedFolders.Add(folder.EntryIdString);
+            if (filters.emptyFolders && IsFolderEmptyRecursive(folder)) return;
+
+            // As in the Thunderbird export, the data file root and the usual account root names
+            // get no folder of their own; their subfolders go straight under the destination.
+            bool isTopLevel = folder.EntryIdString == pst.RootFolder.EntryIdString;
+            bool isAccountRoot = !isTopLevel && (string.Equals(folder.DisplayName, "Top of Outlook data file", StringComparison.OrdinalIgnoreCase) ||
+                                                string.Equals(folder.DisplayName, "Top of Personal Folders", StringComparison.OrdinalIgnoreCase) ||
+                                                string.Equals(folder.DisplayName, "IPM_SUBTREE", StringComparison.OrdinalIgnoreCase));
+            if (filters.preserveFolderStructure && !isTopLevel && !isAccountRoot) targetFolder = makeFolder(folder.DisplayName, targetFolder);
+
+            bool shouldExport = filters.specificFolders == null || filters.specificFolders.Count == 0 || filters.specificFolders.Contains(folder.EntryIdString) || filters.specificFolders.Contains(folder.DisplayName);
+            if (shouldExport)
+            {
+                int count = 0;
+                foreach (var m in folder.GetContents())
+                {
+                    if (filters.itemLimit > 0 && count >= filters.itemLimit) break;
+                    count++;
+                    try
+                    {
+                        OutlookMessage message = pst.ExtractMessage(m);
+                        if (ShouldSkipMessage(message, filters, messageIds)) continue;
+
+                        if (filters.excludeAttachments) message.Attachments.Clear();
+                        EnrichNonEmailMessage(message);
+                        append(message, targetFolder);
+                        uploaded++;
+                    }
+                    catch (Exception ex) { Console.Error.WriteLine($"[Upload Error] {m.Subject}: {ex.Message}"); }
+                    finally { processed++; ReportProgress(processed, total); }
+                }
+            }
+
+            foreach (var sub in folder.GetSubFolders())
+            {
+                UploadFolderRecursive(pst, sub, targetFolder, makeFolder, append, total, ref processed, ref uploaded, filters, processedFolders, messageIds);
+            }
+        }
+
+        // MICROSOFT 365 AND EXCHANGE EXPORTERS
+
+        static object ValidateO365(string tenantId, string clientId, string clientSecret, string email)
+        {
+            try
+            {
+                ReportStatus("Validating Microsoft 365 Connection...");
+                using (var graphClient = new GraphClient(tenantId, clientId, clientSecret)) {
+                    // Opening the mailbox signs in first, so refused credentials fail here.
+                    graphClient.OpenMailbox(email);
+                    return new OperationResult<bool, string>(true, "Microsoft 365 Authentication Successful");
+                }
+            } catch (Exception ex) { return new ErrorResult<string>("Microsoft 365 Auth Error: " + ex.Message); }
+        }
+
+        static object ExportO365(string pstPath, string tenantId, string clientId, string clientSecret, string password, string email, string destLabel, string filtersJson, bool isCorrupt)
+        {
+            try
+            {
+                var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                var filters = JsonSerializer.Deserialize<ExportFilters>(filtersJson, options) ?? new ExportFilters();
+
+                ReportStatus($"Connecting to Microsoft 365...");
+                using (var graphClient = new GraphClient(tenantId, clientId, clientSecret))
+                {
+                    // As in the IMAP commands, a password starting with "oauth:" carries an access
+                    // token; it signs in instead of the client secret.
+                    if (!string.IsNullOrEmpty(password) && password.StartsWith("oauth:")) {
+                        string token = password.Replace("oauth:", "");
+                        graphClient.TokenProvider = new CustomTokenProvider(token);
+                    }
+                    graphClient.OpenMailbox(email);
+                    int uploaded = UploadPstToMailbox(pstPath, destLabel, filters, isCorrupt, graphClient.CreateFolder, graphClient.AppendMessage);
+                    return new OperationResult<bool, string>(true, $"Successfully uploaded {uploaded} messages to Microsoft 365 mailbox {email}.");
+                }
+            } catch (Exception ex) { return new ErrorResult<string>("Microsoft 365 Export Error: " + ex.Message); }
+        }
+
+        static object ValidateExchange(string serverUrl, string email, string password, string domain)
+        {
+            try
+            {
+                ReportStatus("Validating Exchange Server Connection...");
+                using (var ewsClient = new EwsClient(serverUrl, email, password, domain)) {
+                    ewsClient.OpenMailbox(email);
+                    return new OperationResult<bool, string>(true, "Exchange Authentication Successful");
+                }
+            } catch (Exception ex) { return new ErrorResult<string>("Exchange Auth Error: " + ex.Message); }
+        }
+
+        static object ExportExchange(string pstPath, string serverUrl, string email, string password, string domain, string destLabel, string filtersJson, bool isCorrupt)
+        {
+            try
+            {
+                var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                var filters = JsonSerializer.Deserialize<ExportFilters>(filtersJson, options) ?? new ExportFilters();
+
+                ReportStatus($"Connecting to Exchange Server...");
+                using (var ewsClient = new EwsClient(serverUrl, email, password, domain))
+                {
+                    ewsClient.OpenMailbox(email);
+                    int uploaded = UploadPstToMailbox(pstPath, destLabel, filters, isCorrupt, ewsClient.CreateFolder, ewsClient.AppendMessage);
+                    return new OperationResult<bool, string>(true, $"Successfully uploaded {uploaded} messages to Exchange mailbox {email}.");
+                }
+            } catch (Exception ex) { return new ErrorResult<string>("Exchange Export Error: " + ex.Message); }
         }
     }
 }
