@@ -446,13 +446,9 @@ namespace lanberia {
             // The data file root and the usual account root names get no mbox file of their own;
             // their subfolders are written straight into the current .sbd directory, so the export
             // does not gain an extra wrapper level.
-            bool isTopLevel = folder.EntryIdString == pst.RootFolder.EntryIdString;
-            bool isAccountRoot = !isTopLevel && (string.Equals(folder.DisplayName, "Top of Outlook data file", StringComparison.OrdinalIgnoreCase) || 
-                                                string.Equals(folder.DisplayName, "Top of Personal Folders", StringComparison.OrdinalIgnoreCase) || 
-                                                string.Equals(folder.DisplayName, "IPM_SUBTREE", StringComparison.OrdinalIgnoreCase));
             string nextSbdDir = currentSbdDir;
 
-            if (!isTopLevel && !isAccountRoot)
+            if (!IsRootOrAccountRoot(pst, folder))
             {
                 string sanitized = SanitizePath(folder.DisplayName);
                 string fileName = Path.Combine(currentSbdDir, sanitized);
@@ -529,6 +525,19 @@ namespace lanberia {
             {
                 ProcessThunderbirdFolderRecursive(pst, sub, nextSbdDir, total, ref processed, filters, processedFolders, messageIds, historyPath);
             }
+        }
+
+        /// <summary>
+        /// True for the data file root and the usual account root names, which exports that rebuild
+        /// the tree elsewhere do not copy as folders of their own.
+        /// </summary>
+        static bool IsRootOrAccountRoot(OutlookDataFile pst, DataFolder folder)
+        {
+            bool isTopLevel = folder.EntryIdString == pst.RootFolder.EntryIdString;
+            bool isAccountRoot = !isTopLevel && (string.Equals(folder.DisplayName, "Top of Outlook data file", StringComparison.OrdinalIgnoreCase) || 
+                                                string.Equals(folder.DisplayName, "Top of Personal Folders", StringComparison.OrdinalIgnoreCase) || 
+                                                string.Equals(folder.DisplayName, "IPM_SUBTREE", StringComparison.OrdinalIgnoreCase));
+            return isTopLevel || isAccountRoot;
         }
 
         static void ProcessThunderbirdFlatRecursive(OutlookDataFile pst, DataFolder folder, MboxStorageWriter writer, int total, ref int processed, ExportFilters filters, HashSet<string> processedFolders, HashSet<string> messageIds, string historyPath)
@@ -698,13 +707,9 @@ namespace lanberia {
             processedFolders.Add(folder.EntryIdString);
             if (filters.emptyFolders && IsFolderEmptyRecursive(folder)) return;
 
-            // As in the Thunderbird export, the data file root and the usual account root names
-            // get no folder of their own; their subfolders go straight under the destination.
-            bool isTopLevel = folder.EntryIdString == pst.RootFolder.EntryIdString;
-            bool isAccountRoot = !isTopLevel && (string.Equals(folder.DisplayName, "Top of Outlook data file", StringComparison.OrdinalIgnoreCase) ||
-                                                string.Equals(folder.DisplayName, "Top of Personal Folders", StringComparison.OrdinalIgnoreCase) ||
-                                                string.Equals(folder.DisplayName, "IPM_SUBTREE", StringComparison.OrdinalIgnoreCase));
-            if (filters.preserveFolderStructure && !isTopLevel && !isAccountRoot) targetFolder = makeFolder(folder.DisplayName, targetFolder);
+            // As in the Thunderbird export, the data file root and the account root get no folder of
+            // their own; their subfolders go straight under the destination.
+            if (filters.preserveFolderStructure && !IsRootOrAccountRoot(pst, folder)) targetFolder = makeFolder(folder.DisplayName, targetFolder);
 
             bool shouldExport = filters.specificFolders == null || filters.specificFolders.Count == 0 || filters.specificFolders.Contains(folder.EntryIdString) || filters.specificFolders.Contains(folder.DisplayName);
             if (shouldExport)
