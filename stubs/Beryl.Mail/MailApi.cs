@@ -29,7 +29,7 @@ namespace Beryl.Mail.MailApi
         public const uint NoteColor = 0x8B000003, NoteWidth = 0x8B020003, NoteHeight = 0x8B030003, Companies = 0x8539101F;
     }
 
-    public class MailApiRecipient
+    internal class MailApiRecipient
     {
         public string Kind { get; set; } = "to";
         public string Name { get; set; }
@@ -218,7 +218,7 @@ namespace Beryl.Mail.MailApi
         private readonly List<MailApiAttachment> _items = new List<MailApiAttachment>();
         public int Count => _items.Count;
         public MailApiAttachment this[int index] => _items[index];
-        public void Add(MailApiAttachment attachment) => _items.Add(attachment);
+        internal void Add(MailApiAttachment attachment) => _items.Add(attachment);
         public void Clear() => _items.Clear();
         public IEnumerator<MailApiAttachment> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -19,7 +19,7 @@ namespace Beryl.Mail.Mime
         public string HtmlBody { get; set; }
         public string Body { get; set; }
         public DateTime Date { get; set; }
-        public string MessageId { get; set; }
+        internal string MessageId { get; set; }
         public MimeAttachmentCollection Attachments { get; } = new MimeAttachmentCollection();
 
         public static MailMessage Load(Stream stream) => FromMime(MimeMessage.Load(stream));
