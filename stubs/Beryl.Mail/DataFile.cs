@@ -146,6 +146,7 @@ namespace Beryl.Mail.DataFile
             int part = 0;
             StringBuilder current = null;
             int messagesInPart = 0;
+            long size = 0;
             void Flush()
             {
                 if (current != null) File.WriteAllText(Path.Combine(destinationDirectory, $"{name}_{part}{ext}"), current.ToString(), new UTF8Encoding(false));
@@ -155,14 +156,17 @@ namespace Beryl.Mail.DataFile
                 foreach (var msg in folder.Messages)
                 {
                     string line = Records.WriteMessage(msg, folder.EntryIdString).ToJsonString() + "\n";
-                    if (current == null || (messagesInPart > 0 && Encoding.UTF8.GetByteCount(current.ToString() + line) > chunkSizeBytes))
+                    long lineSize = Encoding.UTF8.GetByteCount(line);
+                    if (current == null || (messagesInPart > 0 && size + lineSize > chunkSizeBytes))
                     {
                         Flush();
                         part++;
                         current = new StringBuilder(head);
+                        size = Encoding.UTF8.GetByteCount(head);
                         messagesInPart = 0;
                     }
                     current.Append(line);
+                    size += lineSize;
                     messagesInPart++;
                 }
             }
