@@ -454,13 +454,14 @@ namespace lanberia
         /// </summary>
         static void EmitMessageLine(OutlookMessage m)
         {
-            // Check deleted flags
+            // Check deleted flags: the deletion time (PR_DELETED_ON) or the MSGSTATUS_DELMARKED bit
+            // of PR_MSG_STATUS
             bool isDeleted = false;
-            if (m.Properties.ContainsKey(0x0E1B000Bu)) isDeleted = m.Properties[0x0E1B000Bu].GetBoolean();
-            if (!isDeleted && m.Properties.ContainsKey(0xE070003u))
+            if (m.Properties.ContainsKey(0x668F0040u)) isDeleted = m.Properties[0x668F0040u].GetDateTime() != null;
+            if (!isDeleted && m.Properties.ContainsKey(0x0E170003u))
             {
-                long flags = m.Properties[0xE070003u].GetLong();
-                isDeleted = (flags & 16L) != 0;
+                long flags = m.Properties[0x0E170003u].GetLong();
+                isDeleted = (flags & 8L) != 0;
             }
 
             // First available of delivery, client submit, creation and last modification time

@@ -44,7 +44,10 @@ namespace lanberia.Tests
         public void ListMessagesFindsTheFolderByIdOrNameAndPages()
         {
             string Subjects(Session s) => string.Join("|", s.Progress.Select(p => p.GetProperty("message").GetProperty("subject").GetString()));
-            Assert.Equal("Quarterly report|Team lunch", Subjects(Backend.Run(Request("list-messages", new { entryId = Backend.IdOf("Inbox") }))));
+            var inbox = Backend.Run(Request("list-messages", new { entryId = Backend.IdOf("Inbox") }));
+            Assert.Equal("Quarterly report|Team lunch", Subjects(inbox));
+            // The report's has-attachment property and message flag bit mark no deletion.
+            Assert.All(inbox.Progress, p => Assert.False(p.GetProperty("message").GetProperty("isDeleted").GetBoolean()));
             Assert.Equal("Team lunch", Subjects(Backend.Run(Request("list-messages", new { folderName = "inbox", skip = 1, take = 1 }))));
 
             var deleted = Backend.Run(Request("list-messages", new { folderName = "Deleted Items" })).Progress.Single().GetProperty("message");
