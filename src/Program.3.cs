@@ -103,7 +103,7 @@ namespace lanberia
                             doc.Save(combinedPdfPath);
                             if (logWriter != null) logWriter.WriteLine($"[SUCCESS] Combined PDF saved: {combinedPdfPath}");
                         }
-                        catch (Exception pdfex) { if (logWriter != null) logWriter.WriteLine($"[CRITICAL-PDF] {pdfex.Message}"); }
+                        catch (Exception pdfex) { if (logWriter != null) logWriter.WriteLine($"[CRITICAL-PDF] {pdfex.Message}"); throw; }
                     }
                     else if (format.ToUpper() == "MBOX")
                     {
@@ -429,7 +429,7 @@ ProcessFolderForExportWithProgress(pst, ipm, destPath, format, totalMessages, re
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { if (logWriter != null) logWriter.WriteLine($"[ERROR] MBOX: {msgSlim.Subject} - {ex.Message}"); }
                     finally { processed++; ReportProgress(processed, total); }
                 }
             }
@@ -505,7 +505,7 @@ ProcessFolderForExportWithProgress(pst, ipm, destPath, format, totalMessages, re
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { if (logWriter != null) logWriter.WriteLine($"[ERROR] MBOX: {msgSlim.Subject} - {ex.Message}"); }
                     finally { processed++; ReportProgress(processed, total); }
                 }
             }
@@ -631,6 +631,15 @@ ProcessFolderForExportWithProgress(pst, ipm, destPath, format, totalMessages, re
                                     try { att.Save(Path.Combine(emailAttachPath, attName)); } 
                                     catch (Exception ax) { if (logWriter != null) logWriter.WriteLine($"[ATTACH-ERROR] {attName}: {ax.Message}"); }
                                 }
+                            }
+
+                            messageIds.Add(msgSlim.EntryIdString);
+
+                            if (processed % 5 == 0 && !string.IsNullOrEmpty(historyPath))
+                            {
+                                try {
+                                    File.WriteAllLines(historyPath, messageIds);
+                                } catch { }
                             }
                         }
                     }

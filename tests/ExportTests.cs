@@ -169,6 +169,14 @@ namespace lanberia.Tests
             Assert.Equal("Big file", Assert.Single(first).Subject);
             Assert.Contains("\n>From here on, data.", File.ReadAllText(Path.Combine(split, "Combined_Export.mbox")));
             Assert.Equal(10, ReadMbox(Path.Combine(split, "Combined_Export_1.mbox")).Count);
+
+            // A message that fails to convert (an attachment type MimeKit cannot parse) is left out and logged.
+            var odd = Path.Combine(Backend.TempDir(), "odd.pst");
+            File.WriteAllText(odd, File.ReadAllText(Backend.Sample).Replace("\"370E001F\": \"text/plain\"", "\"370E001F\": \"text\""));
+            var logged = Backend.TempDir();
+            Export("MBOX", logged, new { detailedLogging = true }, odd);
+            Assert.Equal(9, ReadMbox(Path.Combine(logged, "Combined_Export.mbox")).Count);
+            Assert.Contains("[ERROR] MBOX: Quarterly report", File.ReadAllText(Path.Combine(logged, "Export_Log_Report.txt")));
         }
 
         [Fact]

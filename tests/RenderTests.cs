@@ -68,6 +68,11 @@ namespace lanberia.Tests
             Assert.Equal(Subjects.Length, pages.Length);
             foreach (var subject in Subjects)
                 Assert.Single(pages, p => p.Split('\n').Any(l => l.StartsWith("SUBJECT:") && l.Substring(8).Trim() == subject));
+
+            // A combined PDF that cannot be saved is an error, not a success.
+            var blocked = Backend.TempDir();
+            Directory.CreateDirectory(Path.Combine(blocked, "Combined_Export.pdf"));
+            Assert.True(Backend.Run(Export(Backend.Sample, "PDF", "{\"singlePdf\":true}", blocked)).Reply.TryGetProperty("error", out _));
         }
 
         [Fact]
