@@ -363,7 +363,7 @@ internal partial class Program
                         if (extracted.Attachments.Count > 0)
                         {
                             // Create a folder for this mail's attachments
-                            string attDir = Path.Combine(folderPath, (extracted.Subject ?? "NoSubject").Replace("/", "_").Replace("\\", "_").Substring(0, Math.Min(50, (extracted.Subject ?? "").Length)) + "_" + Guid.NewGuid().ToString().Substring(0, 4));
+                            string attDir = Path.Combine(folderPath, (extracted.Subject ?? "NoSubject").Replace("/", "_").Replace("\\", "_").Replace(":", "_").Replace("*", "_").Replace("?", "_").Replace("\"", "_").Replace("<", "_").Replace(">", "_").Replace("|", "_").Substring(0, Math.Min(50, (extracted.Subject ?? "").Length)) + "_" + Guid.NewGuid().ToString().Substring(0, 4));
                             if (!Directory.Exists(attDir)) Directory.CreateDirectory(attDir);
                             foreach (MailApiAttachment att in extracted.Attachments)
                             {

@@ -201,7 +201,8 @@ namespace lanberia {
                             y += 18;
                         }
                     } catch {
-                        ctx.Fill(Color.LightGray, new RectangleF(40, 40, 720, 2));
+                        // The error goes on to the caller, which logs it, and no image is saved.
+                        throw;
                     }
                 });
                 image.Save(path);
@@ -417,8 +418,9 @@ namespace lanberia {
                     {
                         var outFile = Path.Combine(thundermailDir, finalFolderName);
                         // In flat mode every folder appends into one mbox file, so a rerun without
-                        // incremental backup adds the same messages again.
-                        using (FileStream fs = new FileStream(outFile, FileMode.Append, FileAccess.Write))
+                        // incremental backup adds the same messages again. The stream keeps no
+                        // buffer, so a message is on disk before the history names it.
+                        using (FileStream fs = new FileStream(outFile, FileMode.Append, FileAccess.Write, FileShare.Read, 1))
                         using (MboxStorageWriter writer = new MboxStorageWriter(fs, new MboxSaveOptions()))
                         {
                             ProcessThunderbirdFlatRecursive(pst, pst.RootFolder, writer, total, ref processed, filters, processedFolders, messageIds, historyPath);
