@@ -486,15 +486,20 @@ namespace lanberia
                     PopulateFolderRecursive(storage, rootTargetFolder, scanResult.RootFolder, folderMapping, ref processedItems, totalItems, sw, reportProgress);
                 }
 
+                // The folders of the root tree, which the recursive walk placed. Those without an Id
+                // are not in the mapping, so they are known by reference.
+                var placed = new HashSet<AprEngine.Models.FolderItem>();
+                void Collect(AprEngine.Models.FolderItem f) { if (f != null && placed.Add(f)) f.SubFolders?.ForEach(Collect); }
+                Collect(scanResult.RootFolder);
+
                 if (scanResult.AllFolders != null)
                 {
                     foreach (var folder in scanResult.AllFolders)
                     {
-                        // This pass only handles folders the recursive walk did not already place,
-                        // plus every folder without an Id, since those can never be found in the
-                        // mapping. It goes in AllFolders order, so a parent listed after its child
-                        // is not yet mapped. That child then lands under the root.
-                        if (string.IsNullOrEmpty(folder.Id) || !folderMapping.ContainsKey(folder.Id))
+                        // This pass only handles folders the recursive walk did not already place.
+                        // It goes in AllFolders order, so a parent listed after its child is not
+                        // yet mapped. That child then lands under the root.
+                        if (!placed.Contains(folder) && (string.IsNullOrEmpty(folder.Id) || !folderMapping.ContainsKey(folder.Id)))
                         {
                             var parentTargetFolder = rootTargetFolder;
                             if (!string.IsNullOrEmpty(folder.ParentId) && folderMapping.TryGetValue(folder.ParentId, out var parentFound))
