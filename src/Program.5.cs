@@ -510,7 +510,7 @@ namespace lanberia {
                                     }
                                 }
                             }
-                            catch {}
+                            catch (Exception ex) { Console.Error.WriteLine($"[Thunderbird Export Error] {m.Subject}: {ex.Message}"); }
                             finally { processed++; ReportProgress(processed, total); }
                         }
                     }
@@ -583,7 +583,7 @@ namespace lanberia {
                             }
                         }
                     }
-                    catch {}
+                    catch (Exception ex) { Console.Error.WriteLine($"[Thunderbird Export Error] {m.Subject}: {ex.Message}"); }
                     finally { processed++; ReportProgress(processed, total); }
                 }
             }

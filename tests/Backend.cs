@@ -11,6 +11,7 @@ namespace lanberia.Tests
     public sealed class Session
     {
         public List<string> Lines { get; } = new List<string>();
+        public List<string> Errors { get; } = new List<string>();
         public List<JsonElement> Replies => Lines.Where(l => l.StartsWith("{")).Select(l => JsonDocument.Parse(l).RootElement).ToList();
         public List<JsonElement> Progress => Lines.Where(l => l.StartsWith("PROGRESS_JSON:")).Select(l => JsonDocument.Parse(l.Substring(14)).RootElement).ToList();
         public JsonElement Reply => Replies.Single();
@@ -46,14 +47,15 @@ namespace lanberia.Tests
             };
             foreach (var pair in env ?? new Dictionary<string, string>()) info.Environment[pair.Key] = pair.Value;
             using var process = Process.Start(info);
-            process.ErrorDataReceived += (_, _) => { };
+            var session = new Session();
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (session.Errors) session.Errors.Add(e.Data); };
             process.BeginErrorReadLine();
             foreach (var line in lines) process.StandardInput.WriteLine(line);
             process.StandardInput.Close();
-            var session = new Session();
             string output;
             while ((output = process.StandardOutput.ReadLine()) != null) session.Lines.Add(output);
             if (!process.WaitForExit(120_000)) process.Kill(true);
+            process.WaitForExit();
             return session;
         }
 
@@ -63,6 +65,14 @@ namespace lanberia.Tests
             var dir = Path.Combine(Path.GetTempPath(), "lanberia-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>A copy of sample.pst whose report attachment has a MIME type with no subtype, which MimeKit cannot parse.</summary>
+        public static string SampleWithUnparsableAttachmentType()
+        {
+            var path = Path.Combine(TempDir(), "odd.pst");
+            File.WriteAllText(path, File.ReadAllText(Sample).Replace("\"370E001F\": \"text/plain\"", "\"370E001F\": \"text\""));
+            return path;
         }
 
         /// <summary>The entry id of the first folder or message record whose name or subject is the given text.</summary>

@@ -171,8 +171,7 @@ namespace lanberia.Tests
             Assert.Equal(10, ReadMbox(Path.Combine(split, "Combined_Export_1.mbox")).Count);
 
             // A message that fails to convert (an attachment type MimeKit cannot parse) is left out and logged.
-            var odd = Path.Combine(Backend.TempDir(), "odd.pst");
-            File.WriteAllText(odd, File.ReadAllText(Backend.Sample).Replace("\"370E001F\": \"text/plain\"", "\"370E001F\": \"text\""));
+            var odd = Backend.SampleWithUnparsableAttachmentType();
             var logged = Backend.TempDir();
             Export("MBOX", logged, new { detailedLogging = true }, odd);
             Assert.Equal(9, ReadMbox(Path.Combine(logged, "Combined_Export.mbox")).Count);

@@ -8,8 +8,8 @@ namespace lanberia.Tests
 {
     public class ThunderbirdTests
     {
-        private static Session Export(string profile, string label, string filters)
-            => Backend.Run(new { command = "export-thunderbird", pstPath = Backend.Sample, authPassword = profile, folderName = label, query = filters });
+        private static Session Export(string profile, string label, string filters, string pst = null)
+            => Backend.Run(new { command = "export-thunderbird", pstPath = pst ?? Backend.Sample, authPassword = profile, folderName = label, query = filters });
 
         private static List<string> Subjects(string mbox)
         {
@@ -51,6 +51,13 @@ namespace lanberia.Tests
 
             var blocked = Path.Combine(profile, "Only");
             Assert.StartsWith("Thunderbird Export Error: ", Export(Path.Combine(blocked, "profile"), "x", "{}").Reply.GetProperty("error").GetString());
+
+            // A message that fails to convert (an attachment type MimeKit cannot parse) is left out and reported, in both modes.
+            var odd = Backend.SampleWithUnparsableAttachmentType();
+            Assert.Contains(Export(profile, "Odd", "{}", odd).Errors, e => e.StartsWith("[Thunderbird Export Error] Quarterly report"));
+            Assert.Equal(9, Subjects(Path.Combine(profile, "Odd")).Count);
+            Assert.Contains(Export(profile, "OddTree", "{\"preserveFolderStructure\":true}", odd).Errors, e => e.StartsWith("[Thunderbird Export Error] Quarterly report"));
+            Assert.Equal(new[] { "Team lunch" }, Subjects(Path.Combine(profile, "OddTree.sbd", "Inbox")));
         }
     }
 }
