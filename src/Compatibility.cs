@@ -81,7 +81,7 @@ namespace lanberia
     public static class CompatibilityExtensions
     {
         // --- MailMessage extensions ---
-        public static MailMessage ToMailMessage(this OutlookMessage msg, MailConversionOptions? a = null)
+        public static MailMessage ToMailMessage(this OutlookMessage msg, MailConversionOptions? options = null)
             => msg.ToMailMessage();
 
         // --- ImapClient extensions ---

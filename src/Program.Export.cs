@@ -123,11 +123,7 @@ namespace lanberia
                         }
 
                         FileStream mboxFs = new FileStream(mboxFilePath, FileMode.Create, FileAccess.Write);
-                        int fileIndex = 0;
-                        MboxStorageWriter currentWriter = new MboxStorageWriter(mboxFs, new MboxSaveOptions());
-                        
-                        var ctx = new MboxContext { Fs = mboxFs, FileIndex = fileIndex, BasePath = mboxFilePath, MaxSizeBytes = maxSizeBytes };
-                        ctx.Writer = currentWriter;
+                        var ctx = new MboxContext { Fs = mboxFs, Writer = new MboxStorageWriter(mboxFs, new MboxSaveOptions()), BasePath = mboxFilePath, MaxSizeBytes = maxSizeBytes };
 
                         try {
                             foreach (var path in pstPaths)

@@ -303,7 +303,7 @@ internal partial class Program
 
     private static void ProcessFolderForExportWithProgress(OutlookDataFile pst, DataFolder folder, string baseDestPath, string format, int total, ref int processed, ExportFilters filters, HashSet<string> processedFolders, StreamWriter? logWriter = null, HashSet<string>? messageIds = null, string? historyPath = null)
     {
-        // PROTECTION 1: Do not process the same folder twice (protects against some PST corruption)
+        // Do not process the same folder twice (protects against some PST corruption)
         if (processedFolders.Contains(folder.EntryIdString)) return;
         processedFolders.Add(folder.EntryIdString);
 
@@ -367,16 +367,16 @@ internal partial class Program
                             if (!Directory.Exists(attDir)) Directory.CreateDirectory(attDir);
                             foreach (MailApiAttachment att in extracted.Attachments)
                             {
-                                string? att_name = att.DisplayName ?? att.FileName ?? "attachment";
+                                string? attName = att.DisplayName ?? att.FileName ?? "attachment";
                                 char[] invalidChars = Path.GetInvalidFileNameChars();
                                 // Besides the platform's invalid characters, slashes and colons
                                 // are replaced as well, so an attachment name cannot point outside
                                 // attDir on any platform.
-                                att_name = new string(att_name.Select(c => invalidChars.Contains(c) || c == '/' || c == '\\' || c == ':' ? '_' : c).ToArray());
+                                attName = new string(attName.Select(c => invalidChars.Contains(c) || c == '/' || c == '\\' || c == ':' ? '_' : c).ToArray());
                                 // A blank name, ".", or ".." would resolve to the folder itself or
                                 // its parent, so such names become "attachment".
-                                if (string.IsNullOrWhiteSpace(att_name) || att_name == "." || att_name == "..") att_name = "attachment";
-                                att.Save(Path.Combine(attDir, att_name));
+                                if (string.IsNullOrWhiteSpace(attName) || attName == "." || attName == "..") attName = "attachment";
+                                att.Save(Path.Combine(attDir, attName));
                             }
                             if (logWriter != null) logWriter.WriteLine("[SUCCESS] Attachments Only: " + extracted.Subject);
                         }
@@ -459,11 +459,11 @@ internal partial class Program
                         // Save attachments separately for HTML/TXT/PNG/PDF if not excluded
                         if (!filters.excludeAttachments && extracted.Attachments.Count > 0)
                         {
-                            string fmtLower = format.ToUpper();
+                            string fmtUpper = format.ToUpper();
                             // Formats that cannot hold attachments inside the output file get a
                             // sibling folder named after the output file plus "_Attachments". The
                             // folder is made only when there is at least one attachment.
-                            if (fmtLower == "HTML" || fmtLower == "TXT" || fmtLower == "PNG" || fmtLower == "PDF")
+                            if (fmtUpper == "HTML" || fmtUpper == "TXT" || fmtUpper == "PNG" || fmtUpper == "PDF")
                             {
                                 string? attSubDir = Path.GetFileNameWithoutExtension(destFile) + "_Attachments";
                                 string? fullAttDir = Path.Combine(folderPath, attSubDir);
@@ -476,18 +476,18 @@ internal partial class Program
                                         Directory.CreateDirectory(fullAttDir);
                                         attDirCreated = true;
                                     }
-                                    string? att_name = att.DisplayName ?? att.FileName ?? "attachment";
+                                    string? attName = att.DisplayName ?? att.FileName ?? "attachment";
                                     char[] invalidChars = Path.GetInvalidFileNameChars();
-                                    att_name = new string(att_name.Select(c => invalidChars.Contains(c) ? '_' : c).ToArray());
+                                    attName = new string(attName.Select(c => invalidChars.Contains(c) ? '_' : c).ToArray());
                                     try
                                     {
                                         // One attachment that fails to save is logged and the rest
                                         // are still saved.
-                                        att.Save(Path.Combine(fullAttDir, att_name));
+                                        att.Save(Path.Combine(fullAttDir, attName));
                                     }
                                     catch (Exception attEx)
                                     {
-                                        if (logWriter != null) logWriter.WriteLine("[ATTACH-ERROR] " + att_name + ": " + attEx.Message);
+                                        if (logWriter != null) logWriter.WriteLine("[ATTACH-ERROR] " + attName + ": " + attEx.Message);
                                     }
                                 }
                             }
@@ -649,8 +649,7 @@ internal partial class Program
                 details.AppendLine($"Percent Complete: {task.PercentComplete}%");
                 details.AppendLine($"Start Date: {task.StartDate}");
                 details.AppendLine($"Due Date: {task.DueDate}");
-                var taskBase = (MailApiMessageItemBase)task;
-                if (taskBase.Companies != null && taskBase.Companies.Count > 0) details.AppendLine($"Companies: {string.Join(", ", taskBase.Companies)}");
+                if (task.Companies != null && task.Companies.Count > 0) details.AppendLine($"Companies: {string.Join(", ", task.Companies)}");
                 handled = true;
             }
         }

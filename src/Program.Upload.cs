@@ -116,7 +116,7 @@ namespace lanberia {
                         // instead of drawing an empty first part.
                         if (lastSpace > 0)
                         {
-                            string wrappedPort = currentLine.Substring(0, lastSpace);
+                            string wrappedPart = currentLine.Substring(0, lastSpace);
                             if (y + lineHeight > page.Height - margin)
                             {
                                 gfx.Dispose();
@@ -124,7 +124,7 @@ namespace lanberia {
                                 gfx = XGraphics.FromPdfPage(page);
                                 y = margin;
                             }
-                            gfx.DrawString(wrappedPort, font, XBrushes.Black, margin, y);
+                            gfx.DrawString(wrappedPart, font, XBrushes.Black, margin, y);
                             y += lineHeight;
                             // The word after the last space moves down with the character that
                             // overflowed, so the next line starts with the whole word.
@@ -178,31 +178,25 @@ namespace lanberia {
             {
                 image.Mutate(ctx => {
                     ctx.Fill(Color.White);
-                    try
+                    Font font = SystemFonts.TryGet("Helvetica", out var family) ? family.CreateFont(12) : SystemFonts.Families.First().CreateFont(12);
+                    float y = 50;
+                    ctx.DrawText("SENDER: " + (msg.SenderEmailAddress ?? "Unknown"), font, Color.Black, new PointF(50, y));
+                    y += 25;
+                    ctx.DrawText("SUBJECT: " + (msg.Subject ?? "No Subject"), font, Color.Black, new PointF(50, y));
+                    y += 25;
+                    ctx.DrawText("DATE: " + ConvertToUserTimezone(msg.ClientSubmitTime, tz), font, Color.Black, new PointF(50, y));
+                    y += 35;
+                    ctx.Fill(Color.LightGray, new RectangleF(40, y, 720, 1));
+                    y += 20;
+                    string body = msg.Body ?? "No Content";
+                    string[] lines = body.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                    foreach (var line in lines)
                     {
-                        Font font = SystemFonts.TryGet("Helvetica", out var family) ? family.CreateFont(12) : SystemFonts.Families.First().CreateFont(12);
-                        float y = 50;
-                        ctx.DrawText("SENDER: " + (msg.SenderEmailAddress ?? "Unknown"), font, Color.Black, new PointF(50, y));
-                        y += 25;
-                        ctx.DrawText("SUBJECT: " + (msg.Subject ?? "No Subject"), font, Color.Black, new PointF(50, y));
-                        y += 25;
-                        ctx.DrawText("DATE: " + ConvertToUserTimezone(msg.ClientSubmitTime, tz), font, Color.Black, new PointF(50, y));
-                        y += 35;
-                        ctx.Fill(Color.LightGray, new RectangleF(40, y, 720, 1));
-                        y += 20;
-                        string body = msg.Body ?? "No Content";
-                        string[] lines = body.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                        foreach (var line in lines)
-                        {
-                            if (y > 1450) break;
-                            // Lines are trimmed and not wrapped, so text wider than the image is
-                            // clipped at its right edge.
-                            ctx.DrawText(line.Trim(), font, Color.DarkSlateGray, new PointF(50, y));
-                            y += 18;
-                        }
-                    } catch {
-                        // The error goes on to the caller, which logs it, and no image is saved.
-                        throw;
+                        if (y > 1450) break;
+                        // Lines are trimmed and not wrapped, so text wider than the image is
+                        // clipped at its right edge.
+                        ctx.DrawText(line.Trim(), font, Color.DarkSlateGray, new PointF(50, y));
+                        y += 18;
                     }
                 });
                 image.Save(path);
@@ -518,9 +512,9 @@ namespace lanberia {
 
                 // The child directory is created only when subfolders exist, but nextSbdDir always
                 // points at it; with no subfolders the loop below never uses it.
-                string nextFile = Path.Combine(currentSbdDir, sanitized + ".sbd");
-                if (folder.GetSubFolders().Count > 0 && !Directory.Exists(nextFile)) Directory.CreateDirectory(nextFile);
-                nextSbdDir = nextFile;
+                string childSbdDir = Path.Combine(currentSbdDir, sanitized + ".sbd");
+                if (folder.GetSubFolders().Count > 0 && !Directory.Exists(childSbdDir)) Directory.CreateDirectory(childSbdDir);
+                nextSbdDir = childSbdDir;
             }
 
             foreach (var sub in folder.GetSubFolders())
